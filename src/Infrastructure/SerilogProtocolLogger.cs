@@ -18,6 +18,8 @@ namespace ElraNia.Infrastructure
             _messageId = messageId;
         }
 
+        public IAuthenticationSecretDetector AuthenticationSecretDetector { get; set; }
+
         public void Dispose()
         {
 

@@ -290,12 +290,11 @@ namespace ElraNia.Logic
             if (_workerTask != null)
             {
                 Log.Debug("Stopping queue task {taskId}", _workerTask.Id);
-                // Cancel before completing and disposing the queue so the worker stops at the next
+                // Cancel before completing the queue so the worker stops at the next
                 // await instead of handling remaining mails.
                 _cts.Cancel();
             }
             queue?.CompleteAdding();
-            queue?.Dispose();
             try
             {
                 // Waits for a send in progress to finish; other exceptions from the worker
