@@ -56,9 +56,8 @@ namespace ElraNia
             _primaryQueue.RetryQueue = _alternateQueue;
             _alternateQueue.RetryQueue = _primaryQueue;
 
-            // Stored in seconds; MailQueue multiplies by 1000, so 30000 here gives MailKit a
-            // timeout of 30,000,000 ms.
-            AlternateTimeout = PrimaryTimeout = 30 * 1000;
+            // Stored in seconds; MailQueue multiplies by 1000 for MailKit.
+            AlternateTimeout = PrimaryTimeout = 30;
             // XPriority 1 is written into X-Priority headers; any value of 0 or above adds the
             // priority headers, negative values leave them out.
             AlternateXPriority = PrimaryXPriority = 1;
@@ -126,10 +125,7 @@ namespace ElraNia
 
         public string Primary_DUN_Username { get; set; }
 
-        /// <summary>
-        /// No setter and never assigned, so this always reports 0.
-        /// </summary>
-        public int Primary_mail_in_queue { get; }
+        public int Primary_mail_in_queue => this[true].ItemsInQueue;
 
         public int Primary_Senders { get; set; }
 
@@ -211,10 +207,7 @@ namespace ElraNia
 
         public string Alternate_DUN_Username { get; set; }
 
-        /// <summary>
-        /// No setter and never assigned, so this always reports 0.
-        /// </summary>
-        public int Alternate_mail_in_queue { get; }
+        public int Alternate_mail_in_queue => this[false].ItemsInQueue;
 
         public int Alternate_Senders { get; set; }
 

@@ -118,6 +118,7 @@ namespace ElraNia.Logic
         private AsyncProducerConsumerQueue<Message> queue = new AsyncProducerConsumerQueue<Message>();
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         private bool _disposed;
+        private int _itemsInQueue;
 
         public MailQueue(ISmtpSettings settings)
         {
@@ -143,6 +144,7 @@ namespace ElraNia.Logic
             message.XHeader = _settings.XHeader;
             message.XInfo = _settings.XInfo;
 
+            Interlocked.Increment(ref _itemsInQueue);
             queue.Enqueue(message);
             Log.Debug("Message {messageSubj} from {messageFrom} to {messageTo} ID {messageID} enqueued", message.Subject, message.From, string.Join(",", message.To), message.Id);
         }
@@ -158,6 +160,11 @@ namespace ElraNia.Logic
         public int ItemsSent { get; set; }
 
         public int ItemsFailed { get; set; }
+
+        /// <summary>
+        /// Mails enqueued and not yet taken by the worker.
+        /// </summary>
+        public int ItemsInQueue => _itemsInQueue;
 
         public string OAuthConsentResult
         {
@@ -178,6 +185,7 @@ namespace ElraNia.Logic
                 token.ThrowIfCancellationRequested();
 
                 Message message = await queue.DequeueAsync(token);
+                Interlocked.Decrement(ref _itemsInQueue);
 
                 // Built outside the try, so an exception here, such as from an invalid address,
                 // ends the worker and stops this queue for good.
