@@ -132,18 +132,21 @@ namespace ElraNia.Tests
             {
                 _smtp.AddMail("to@example.com", "Subject", "Body", true);
                 SmtpPeer.WaitUntil(() => _smtp.Primary_mail_send_count == 1);
-            });
-            Assert.Equal(("user", "secret"), _peer.Logins.Single());
-            Assert.Single(_peer.Received);
-            Assert.Matches(@"C: AUTH \S+ \*{8}", log);
-            Assert.DoesNotContain("secret", log);
-            Assert.DoesNotContain(Convert.ToBase64String(Encoding.ASCII.GetBytes("secret")), log);
-            Assert.DoesNotContain(Convert.ToBase64String(Encoding.ASCII.GetBytes("\0user\0secret")), log);
+                Assert.Equal(("user", "secret"), _peer.Logins.Single());
+                Assert.Single(_peer.Received);
 
-            _smtp.PrimaryPassword = "wrong";
-            _smtp.AddMail("to@example.com", "Subject", "Body", true);
-            SmtpPeer.WaitUntil(() => _smtp.Primary_failed_count == 1);
-            Assert.Single(_peer.Received);
+                _smtp.PrimaryPassword = "wrong";
+                _smtp.AddMail("to@example.com", "Subject", "Body", true);
+                SmtpPeer.WaitUntil(() => _smtp.Primary_failed_count == 1);
+                Assert.Single(_peer.Received);
+            });
+            Assert.Matches(@"C: AUTH \S+ \*{8}", log);
+            foreach (var password in new[] { "secret", "wrong" })
+            {
+                Assert.DoesNotContain(password, log);
+                Assert.DoesNotContain(Convert.ToBase64String(Encoding.ASCII.GetBytes(password)), log);
+                Assert.DoesNotContain(Convert.ToBase64String(Encoding.ASCII.GetBytes("\0user\0" + password)), log);
+            }
 
             var logins = _peer.Logins.Count;
             _smtp.PrimaryAuthentication = "N";
