@@ -1,6 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.Buffers;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -28,7 +28,7 @@ namespace ElraNia.Tests
     {
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
 
-        public SmtpPeer(string acceptedPassword = "secret")
+        public SmtpPeer()
         {
             var options = new SmtpServerOptionsBuilder()
                 .ServerName("peer")
@@ -39,7 +39,7 @@ namespace ElraNia.Tests
             services.Add(new DelegatingUserAuthenticator((user, password) =>
             {
                 Logins.Enqueue((user, password));
-                return password == acceptedPassword;
+                return password == "secret";
             }));
             _ = new SmtpServer.SmtpServer(options, services).StartAsync(_cts.Token);
         }
