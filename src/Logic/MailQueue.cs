@@ -187,13 +187,13 @@ namespace ElraNia.Logic
                 Message message = await queue.DequeueAsync(token);
                 Interlocked.Decrement(ref _itemsInQueue);
 
-                // Built outside the try, so an exception here, such as from an invalid address,
-                // ends the worker and stops this queue for good.
-                MimeMessage mimeMessage = message.GetMimeMessage();
-                Log.Information("Got message {messageId} to send", mimeMessage.MessageId);
-
+                MimeMessage mimeMessage = null;
                 try
                 {
+                    // Built inside the try, so an invalid address counts as a failed send.
+                    mimeMessage = message.GetMimeMessage();
+                    Log.Information("Got message {messageId} to send", mimeMessage.MessageId);
+
                     // A fresh client per message keeps one failed connection from affecting the
                     // next mail.
                     using (var client = new SmtpClient(new SerilogProtocolLogger(mimeMessage.MessageId)))
@@ -218,16 +218,17 @@ namespace ElraNia.Logic
                 catch (Exception ex)
                 {
                     ItemsFailed++;
-                    Log.Error(ex, "Error sending message {messageId}", mimeMessage.MessageId);
+                    string messageId = mimeMessage?.MessageId ?? message.Id;
+                    Log.Error(ex, "Error sending message {messageId}", messageId);
                     // A requeued copy has Retried set, so a mail is tried on at most two servers
                     // and then dropped.
                     if (_settings.RequeueOnError && !message.Retried && RetryQueue != null)
                     {
-                        Log.Information("Requeueing message {messageId}", mimeMessage.MessageId);
+                        Log.Information("Requeueing message {messageId}", messageId);
                         //Enqueue a retried message, so we don't go on endlessly.
                         RetryQueue.Enqueue(new Message()
                         {
-                            Id = mimeMessage.MessageId,
+                            Id = messageId,
                             To = message.To,
                             Subject = message.Subject,
                             Body = message.Body,

@@ -57,6 +57,8 @@ namespace ElraNia.Tests
             _smtp.PrimaryXInfo = "info";
             _smtp.PrimaryXHeader = "X-Tag: a:b";
 
+            _smtp.AddMail("not an address", "Subject", "Body", true);
+            SmtpPeer.WaitUntil(() => _smtp.Primary_failed_count == 1);
             _smtp.AddMail("to@example.com", "Subject", "Body", true, "id-1@example.com");
 
             SmtpPeer.WaitUntil(() => _peer.Received.Count == 1);
