@@ -215,7 +215,9 @@ namespace ElraNia.Logic
                         Log.Information("Message {messageId} was sent successfully", mimeMessage.MessageId);
                     }
                 }
-                catch (Exception ex)
+                // A send cut short by Stop or Dispose is neither a failure nor requeued; the
+                // cancellation ends the worker.
+                catch (Exception ex) when (!(ex is OperationCanceledException && token.IsCancellationRequested))
                 {
                     ItemsFailed++;
                     string messageId = mimeMessage?.MessageId ?? message.Id;
