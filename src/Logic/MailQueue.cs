@@ -62,13 +62,13 @@ namespace ElraNia.Logic
 
         private void FillHeaders(MimeMessage message)
         {
-            // The int is cast directly to MessagePriority, so the header value and the enum
-            // meaning can differ.
+            // XPriority runs from 1 (highest) through 3 (normal) to 5 (lowest); Priority and
+            // X-MSMail-Priority get the matching word.
             if (XPriority >= 0)
             {
-                message.Priority = (MessagePriority)XPriority;
+                message.Priority = XPriority < 3 ? MessagePriority.Urgent : XPriority == 3 ? MessagePriority.Normal : MessagePriority.NonUrgent;
                 message.Headers["X-Priority"] = XPriority.ToString();
-                message.Headers["X-MSMail-Priority"] = XPriority.ToString();
+                message.Headers["X-MSMail-Priority"] = XPriority < 3 ? "High" : XPriority == 3 ? "Normal" : "Low";
             }
 
             if (!string.IsNullOrWhiteSpace(XMailer))
