@@ -261,9 +261,8 @@ namespace ElraNia
             var queue = this[primary];
 
             ISmtpSettings settings = queue.Settings;
-            // A null "to" throws here; an empty entry such as a trailing comma stays in as an
-            // empty address.
-            string[] recipients = to.Split(',').Select(t => t.Trim()).ToArray();
+            // A null "to" throws here; an empty entry such as a trailing comma is dropped.
+            string[] recipients = to.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
             // With MultiAsMultiMail, "a, b" becomes two mails with one recipient each; otherwise
             // one mail goes to both.
             string[][] addresses = settings.MultiAsMultiMail ? recipients.Select(t => new[] { t }).ToArray() : new[] { recipients };
