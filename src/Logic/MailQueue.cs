@@ -168,8 +168,7 @@ namespace ElraNia.Logic
 
         public string OAuthConsentResult
         {
-            // Stays "PENDING" until consent completes; a faulted consent task throws here rather
-            // than returning a result.
+            // Stays "PENDING" until consent completes, then "SUCCESS" or "FAILED".
             get { return (_oauthTask == null || !_oauthTask.IsCompleted) ? "PENDING" : _oauthTask.Result; }
         }
 
@@ -353,7 +352,7 @@ namespace ElraNia.Logic
                     cancellationToken, dataStore);
                 Serilog.Log.Debug("Successfully got token");
             }
-            catch (Google.Apis.Auth.OAuth2.Responses.TokenResponseException e)
+            catch (Exception e)
             {
                 Log.Error(e, "Error while getting OAuth consent");
                 return "FAILED";
