@@ -244,11 +244,10 @@ namespace ElraNia.Logic
         private async Task Authenticate(SmtpClient client, CancellationToken token)
         {
             // Any value other than "N", including null, tries authentication; an empty username
-            // skips it. A null Authentication with a username then throws in Equals, and the mail
-            // counts as failed.
+            // skips it.
             if (_settings.Authentication != "N" && !string.IsNullOrWhiteSpace(_settings.Username))
             {
-                if (_settings.Authentication.Equals("OAUTH", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(_settings.Authentication, "OAUTH", StringComparison.OrdinalIgnoreCase))
                 {
                     await AuthenticateOauth(client, token);
                 }
