@@ -349,7 +349,7 @@ namespace ElraNia.Logic
                     mailScope,
                     _settings.Username,
                     cancellationToken, dataStore);
-                Serilog.Log.Debug("Successfully got token");
+                Log.Debug("Successfully got token");
             }
             catch (Exception e)
             {
